@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-
 namespace stomatologii.Services
 {
     public class SmsService
