@@ -66,8 +66,9 @@ namespace stomatologii.Controllers
                 continue;
             }
                     // 4. Verificăm ciocnirile
-                    // Slotul e ocupat dacă începe în intervalul unei programări existente
-                    bool isOccupied = appointmentsOfDay.Any(a => currentTime >= a.StartTime && currentTime < a.EndTime);
+                    // Slotul e ocupat dacă serviciul (cu pauza) s-ar suprapune peste o programare existentă
+                    var slotEnd = currentTime.AddMinutes((service.DurationMinutes > 0 ? service.DurationMinutes : 30) + service.BreakMinutes);
+                    bool isOccupied = appointmentsOfDay.Any(a => currentTime < a.EndTime && slotEnd > a.StartTime);
 
                     if (!isOccupied)
                     {
@@ -128,6 +129,11 @@ namespace stomatologii.Controllers
             // EndTime: 11:15 (Deci ocupă intervalul 10:00 - 11:15 global)
             appointment.EndTime = appointment.StartTime.AddMinutes(duration + service.BreakMinutes);
             // ------------------------------------------
+
+            // Verificăm dacă medicul are deja o programare care se suprapune
+            bool isOccupied = await _context.Appointments
+                .AnyAsync(a => a.DoctorId == appointment.DoctorId && a.StartTime < appointment.EndTime && a.EndTime > appointment.StartTime);
+            if (isOccupied) return BadRequest("Intervalul este deja ocupat.");
 
             // 3. Salvăm Programarea
             _context.Appointments.Add(appointment);

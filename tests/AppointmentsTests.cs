@@ -32,7 +32,7 @@ namespace stomatologii.Tests
         }
 
         [Fact]
-        public async Task AvailableSlots_LeaveOutTheSlotsInsideAnAppointment()
+        public async Task AvailableSlots_LeaveOutTheSlotsThatOverlapAnAppointment()
         {
             var day = Day(10);
             await Json(await Book("0700000001", day, "10:00:00", serviceId: 2));
@@ -41,6 +41,11 @@ namespace stomatologii.Tests
 
             Assert.Equal(19, slots!.Count);
             Assert.DoesNotContain(slots, s => s is "10:00" or "10:30" or "11:00");
+
+            // Serviciul 2 (75 min) nu încape înainte de 10:00 decât de la 08:30
+            var longSlots = await _client.GetFromJsonAsync<List<string>>($"/api/appointments/available-slots?doctorId=1&serviceId=2&date={day}");
+            Assert.Contains("08:30", longSlots!);
+            Assert.DoesNotContain(longSlots!, s => s is "09:00" or "09:30");
         }
 
         [Theory]
@@ -65,12 +70,13 @@ namespace stomatologii.Tests
         }
 
         [Fact]
-        public async Task Book_RefusesASecondBookingOfAPhoneOnADayAndAnUnknownService()
+        public async Task Book_RefusesASecondBookingOfAPhoneOnADayAnOverlapAndAnUnknownService()
         {
             var day = Day(12);
             await Json(await Book("0700000003", day, "09:00:00"));
 
             Assert.Equal(HttpStatusCode.BadRequest, (await Book("0700000003", day, "15:00:00")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Book("0700000009", day, "09:15:00")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await Book("0700000004", day, "15:00:00", serviceId: 99)).StatusCode);
         }
 
