@@ -42,7 +42,7 @@ namespace stomatologii.Controllers
 
     var availableSlots = new List<string>();
     var currentTime = parsedDate.Date.AddHours(8); // Start 08:00
-    var terminationTime = parsedDate.Date.AddHours(19); // Final 19:00
+    var endTime = parsedDate.Date.AddHours(19); // Final 19:00
 
         // 2. Aducem programările medicului pentru ziua respectivă
         // Folosim AsNoTracking pentru performanță la citire
@@ -56,7 +56,7 @@ namespace stomatologii.Controllers
             Console.WriteLine($"Ocupat în DB: {app.StartTime:HH:mm} - {app.EndTime:HH:mm}");
         }
 
-        while (currentTime < terminationTime)
+        while (currentTime < endTime)
         {
             // 3. GARANTIE: Skip slot in trecut daca e azi
             if (parsedDate.Date == DateTime.Today && currentTime <= DateTime.Now.AddMinutes(5))
