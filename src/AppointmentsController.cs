@@ -122,13 +122,12 @@ namespace stomatologii.Controllers
             // 3. Calculăm durata reală
             int duration = service.DurationMinutes > 0 ? service.DurationMinutes : 30;
 
-            // --- MODIFICARE: Adăugăm durata + PAUZA ---
+            // Adăugăm durata + PAUZA
             // StartTime: 10:00
             // Durată: 60
             // Pauză: 15
             // EndTime: 11:15 (Deci ocupă intervalul 10:00 - 11:15 global)
             appointment.EndTime = appointment.StartTime.AddMinutes(duration + service.BreakMinutes);
-            // ------------------------------------------
 
             // Verificăm dacă medicul are deja o programare care se suprapune
             bool isOccupied = await _context.Appointments
